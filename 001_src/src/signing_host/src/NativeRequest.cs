@@ -1,0 +1,3 @@
+namespace CalnoDex.SigningHost;
+
+public sealed record NativeRequest(Guid RequestId, string Method, Guid? OperationId);

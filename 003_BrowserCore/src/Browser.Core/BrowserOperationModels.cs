@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace CalnoDex.BrowserCore;
+
+public sealed record FleetReadinessRequest(FleetProductIdentity Identity,FleetPolicyExpectation Policy,byte[]? ReleaseStatus=null,byte[]? WindowsAcceptanceMarker=null,byte[]? PilotApprovalMarker=null,byte[]? RollbackMarker=null);
+
+public sealed record FleetReleaseDeclaration(bool WindowsBuilt,bool WindowsValidated,bool ProductionPublicKeyConfigured,bool DistributionManifestSigned,bool AuthenticodeDeclaredVerified,bool PilotApproved,bool Published);
+
+public sealed class FleetReadinessReport { internal FleetReadinessReport(FleetProductIdentity identity,DateTimeOffset now,FleetHost host,FleetReleaseDeclaration declared,FleetPolicyExpectation policy,FleetPolicyObservation observedPolicy,bool policyMatches,FleetCheck integrity,FleetCheck distribution,FleetCheck authenticode,FleetMarkerState windows,FleetMarkerState pilot,FleetMarkerState rollback,bool rollbackAvailable,bool rollbackActive,bool revalidated,FleetEligibility eligibility,IEnumerable<string> blockers){ProductVersion=identity.ProductVersion;ChromiumVersion=identity.ChromiumVersion;Revision=identity.Revision;SourceRevision=identity.SourceRevision;BuildFlavor=identity.BuildFlavor;Channel=identity.Channel;CheckedUtc=now;Host=host;DeclaredRelease=declared;PolicyDeclared=policy.Declared;PolicyRequired=policy.Required;ObservedPolicy=observedPolicy;PolicyMatches=policyMatches;PackageIntegrity=integrity;DistributionSignature=distribution;Authenticode=authenticode;WindowsAcceptance=windows;PilotApproval=pilot;Rollback=rollback;RollbackAvailable=rollbackAvailable;RollbackActive=rollbackActive;Revalidated=revalidated;Eligibility=eligibility;Blockers=Array.AsReadOnly(blockers.Distinct(StringComparer.Ordinal).Take(32).ToArray());}
+
+public int SchemaVersion=>1; public string ProductVersion{get;} public string ChromiumVersion{get;} public string Revision{get;} public string SourceRevision{get;} public string BuildFlavor{get;} public string Channel{get;} public DateTimeOffset CheckedUtc{get;} public FleetHost Host{get;} public FleetReleaseDeclaration DeclaredRelease{get;} public bool PolicyDeclared{get;} public bool PolicyRequired{get;} public FleetPolicyObservation ObservedPolicy{get;} public bool PolicyMatches{get;} public FleetCheck PackageIntegrity{get;} public FleetCheck DistributionSignature{get;} public FleetCheck Authenticode{get;} public FleetMarkerState WindowsAcceptance{get;} public FleetMarkerState PilotApproval{get;} public FleetMarkerState Rollback{get;} public bool RollbackAvailable{get;} public bool RollbackActive{get;} public bool Revalidated{get;} public FleetEligibility Eligibility{get;} public IReadOnlyList<string> Blockers{get;}}
