@@ -163,10 +163,10 @@ internal sealed class MainForm : Form
     {
         _backgroundStatus.Text = result.Status switch
         {
-            BackgroundUpdateStatus.Staged => $"Revisión {result.Revision} comprobada. Preparada para la próxima apertura tras cerrar todas las ventanas.",
-            BackgroundUpdateStatus.Deferred => result.Error ?? "Sin conexión o revisión no válida. Se conserva el motor anterior; reintento en una hora.",
-            BackgroundUpdateStatus.Paused => "Pausadas · no se hacen descargas automáticas",
-            BackgroundUpdateStatus.UpToDate => $"Motor comprobado · próxima comprobación {_background?.NextCheckUtc?.ToLocalTime():dd/MM HH:mm}",
+            BackgroundUpdateStatus.Succeeded => $"Revisión {result.Revision} comprobada. Preparada para la próxima apertura tras cerrar todas las ventanas.",
+            BackgroundUpdateStatus.Failed => result.Error ?? "Sin conexión o revisión no válida. Se conserva el motor anterior; reintento en una hora.",
+            BackgroundUpdateStatus.Disabled => "Pausadas · no se hacen descargas automáticas",
+            BackgroundUpdateStatus.NotDue => $"Motor comprobado · próxima comprobación {_background?.NextCheckUtc?.ToLocalTime():dd/MM HH:mm}",
             _ => _backgroundStatus.Text,
         };
     }
@@ -931,7 +931,7 @@ internal sealed class MainForm : Form
                 var current = await Task.Run(() => Runtime.CurrentAsync(operation.Token), operation.Token);
                 var bytes = await File.ReadAllBytesAsync(LocalPaths.Within(current.ExtensionDirectory, "manifest.json"), operation.Token);
                 var target = ExtensionGovernance.VerifyTarget(Runtime.Configuration.BuildFlavor, Runtime.Configuration.Channel, bytes);
-                var plan = await Task.Run(() => _extensionGovernance.Prepare(new ExtensionGovernanceRequest(allow, block, blockUnlisted), target, action == "policy-apply" ? ExtensionGovernanceMode.ApplyWithConsent : ExtensionGovernanceMode.ReadOnly, operation.Token), operation.Token);
+                var plan = await Task.Run(() => _extensionGovernance.Prepare(new ExtensionGovernanceRequest(allow, block, blockUnlisted), target, action == "policy-apply" ? ExtensionGovernanceMode.ApplyCurrentUser : ExtensionGovernanceMode.Audit, operation.Token), operation.Token);
                 _professionalExport = _extensionGovernance.Export(plan, true, operation.Token);
                 _professionalStatus.Text = $"Revisión: {plan.Code}. {plan.AllowCount} permitidas, {plan.BlockCount} bloqueadas. No aplicada.";
                 if (action == "policy-apply" && plan.CanApply)

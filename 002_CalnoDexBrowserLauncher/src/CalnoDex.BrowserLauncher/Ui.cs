@@ -91,7 +91,7 @@ internal sealed class BrowserApplicationContext : ApplicationContext
                 }
                 if (arguments.Mode is not (StartupMode.Normal or StartupMode.Private) || arguments.Url is not null)
                     throw new InvalidDataException("invalid-profile-open-mode");
-                await BrowserCore.ProfilePresentation.OpenAsync(_runtime.ProfileDirectory, selected, arguments.Mode == StartupMode.Private, verifyChecksum: true, _runtime.CurrentAsync, timeout.Token);
+                await BrowserCore.ProfilePresentation.OpenAsync(_runtime.ProfileDirectory, selected, arguments.Mode == StartupMode.Private, explicitLocalConsent: true, _runtime.CurrentAsync, timeout.Token);
                 requestedProfile = selected;
             }, timeout.Token);
             if (_closing) return false;
@@ -237,10 +237,10 @@ internal sealed class BrowserApplicationContext : ApplicationContext
             _updates.Checked = _preferences!.Read().Enabled;
             _status.Text = result.Status switch
             {
-                BrowserCore.BackgroundUpdateStatus.Updated => "Actualización verificada · próxima apertura",
+                BrowserCore.BackgroundUpdateStatus.Succeeded => "Actualización verificada · próxima apertura",
                 BrowserCore.BackgroundUpdateStatus.Failed => "No se pudo actualizar · se conserva el motor",
-                BrowserCore.BackgroundUpdateStatus.Paused => "Actualizaciones pausadas",
-                BrowserCore.BackgroundUpdateStatus.Current => "Motor disponible · actualizaciones programadas",
+                BrowserCore.BackgroundUpdateStatus.Disabled => "Actualizaciones pausadas",
+                BrowserCore.BackgroundUpdateStatus.NotDue => "Motor disponible · actualizaciones programadas",
                 _ => "Otra comprobación está en curso"
             };
         }

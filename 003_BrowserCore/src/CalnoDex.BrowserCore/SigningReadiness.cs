@@ -18,7 +18,7 @@ namespace CalnoDex.BrowserCore;
 public static class SigningReadiness
 {
 	public const string HostName = "eu.calnodex.browser.signing";
-	public const string ExtensionId = "mphpncbeojbdgbnfnbiniogonpommkco";
+	public const string ExtensionId = "cmbmfllbhmekljgddlbihgbcmpjmkgla";
 	public const int NativeProtocolVersion = 1;
 	public const int MaxManifestBytes = 64 * 1024;
 	public const int MaxPathChars = 1024;
@@ -118,7 +118,7 @@ public static class SigningReadiness
 		var protocolState = Normalize(registration.State);
 		if (protocolState == SigningReadinessState.Configured)
 		{
-			if (marker != AutoFirmaProtocolStatus.ExplicitlyPresent || !registration.HasUrlProtocolMarker ||
+			if (marker != AutoFirmaProtocolStatus.Registered || !registration.HasUrlProtocolMarker ||
 				!TryParseAutoFirmaCommand(registration.Command, out var registeredExecutable))
 				protocolState = SigningReadinessState.Invalid;
 			else

@@ -55,7 +55,7 @@ internal static class LocalProductBundle
             envelope = new byte[stream.Length];
             await stream.ReadExactlyAsync(envelope, ct).ConfigureAwait(false);
         }
-        var release = verifier.Verify(envelope, policy, DateTimeOffset.UtcNow, enforceExpiry: true);
+        var release = verifier.Verify(envelope, policy, DateTimeOffset.UtcNow, cached: false);
         if (release.ReleaseSequence < 1) throw new InvalidDataException("Secuencia de release no válida.");
         await ProductUpdater.VerifyFilesAsync(bundle, release, ct, LocalFiles).ConfigureAwait(false);
         return new Verified(bundle, release, Convert.ToHexStringLower(SHA256.HashData(envelope)));

@@ -11,7 +11,7 @@ namespace CalnoDex.BrowserCore;
 
 public sealed class ExtensionGovernanceTarget
 {
-    public string IntegratedExtensionId => "mphpncbeojbdgbnfnbiniogonpommkco"; public string BuildFlavor { get; } public string Channel { get; } public string ManifestSha256 { get; }
+    public string IntegratedExtensionId => "cmbmfllbhmekljgddlbihgbcmpjmkgla"; public string BuildFlavor { get; } public string Channel { get; } public string ManifestSha256 { get; }
     internal ExtensionGovernanceTarget(string flavor, string channel, string digest) { BuildFlavor = flavor; Channel = channel; ManifestSha256 = digest; }
 }
 
@@ -47,7 +47,7 @@ public sealed record ExtensionGovernanceResult(string Code, bool RegistryDeclare
 
 public sealed class ExtensionGovernance
 {
-    public const string IntegratedExtensionId = "mphpncbeojbdgbnfnbiniogonpommkco";
+    public const string IntegratedExtensionId = "cmbmfllbhmekljgddlbihgbcmpjmkgla";
     public const string ChromiumPolicyKey = @"Software\Policies\Chromium";
     public const string PolicyValueName = "ExtensionSettings";
     public const int MaxIdsPerList = 100, MaxPolicyBytes = 32_768, MaxManifestBytes = 131_072;
@@ -56,6 +56,7 @@ public sealed class ExtensionGovernance
     public ExtensionGovernance() : this(new WindowsExtensionPolicyStore(), () => DateTimeOffset.UtcNow) { }
     internal ExtensionGovernance(IExtensionPolicyStore store, Func<DateTimeOffset> clock) { _store = store; _clock = clock; }
 
+    public static ExtensionGovernanceTarget VerifyTarget(string flavor, string channel, byte[] manifestBytes) => throw new NotImplementedException(); // SKELETON
     public static bool IsExtensionId(string value) => value is not null && value.Length == 32 && value.All(static c => c is >= 'a' and <= 'p');
     internal static string Digest(string value) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(value)));
 

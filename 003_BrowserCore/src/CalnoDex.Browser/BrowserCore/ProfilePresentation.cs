@@ -155,7 +155,7 @@ public static class ProfilePresentation
         ct.ThrowIfCancellationRequested();
         LocalProfile revalidated = RequireSelection(runtimeProfileDirectory, selected);
         ct.ThrowIfCancellationRequested();
-        await installation.LaunchAsync(revalidated, incognito, allowUpdate: false, ct).ConfigureAwait(false);
+        await installation.LaunchAsync(revalidated, incognito, openWorkspaces: false, ct).ConfigureAwait(false);
     }
 }
 

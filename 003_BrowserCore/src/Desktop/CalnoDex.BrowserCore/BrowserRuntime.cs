@@ -152,7 +152,7 @@ public sealed class BrowserRuntime
             await BrowserFailureDiagnostics.AtAsync(BrowserFailureStage.BundledToolsVerification, () => runtime._services.VerifyTools(tools, runtime.IsFork, ct)).ConfigureAwait(false);
             runtime.CheckConfiguration(ct);
             if (!runtime._services.IsWindows()) throw new PlatformNotSupportedException("El navegador incluido es para Windows x64. No se inicia otro navegador.");
-            var prepared = await BrowserFailureDiagnostics.AtAsync(BrowserFailureStage.ProfilePreparation, () => runtime._services.ProfileSafetyFactory().PrepareAsync(new(runtime.ProfileDirectory, profile, incognito ? ProfileLaunchMode.Incognito : ProfileLaunchMode.Normal), true, ct)).ConfigureAwait(false);
+            var prepared = await BrowserFailureDiagnostics.AtAsync(BrowserFailureStage.ProfilePreparation, () => runtime._services.ProfileSafetyFactory().PrepareAsync(new(runtime.ProfileDirectory, profile, incognito ? ProfileLaunchMode.Private : ProfileLaunchMode.Normal), true, ct)).ConfigureAwait(false);
             try
             {
                 if (prepared.Report.State == ProfileSafetyState.Cancelled) throw new OperationCanceledException(ct);

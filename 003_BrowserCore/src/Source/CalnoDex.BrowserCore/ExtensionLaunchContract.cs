@@ -8,8 +8,8 @@ namespace CalnoDex.BrowserCore;
 /// <summary>Contrato del paquete sidecar local del rebrand. No usa la Web Store, firmas remotas ni credenciales.</summary>
 public static class ExtensionLaunchContract
 {
-    public const string ExtensionId = "mphpncbeojbdgbnfnbiniogonpommkco";
-    public const string NewTabUrl = "chrome-extension://mphpncbeojbdgbnfnbiniogonpommkco/newtab.html";
+    public const string ExtensionId = "cmbmfllbhmekljgddlbihgbcmpjmkgla";
+    public const string NewTabUrl = "chrome-extension://cmbmfllbhmekljgddlbihgbcmpjmkgla/newtab.html";
     public const int MaxManifestBytes = 131_072;
     public static string NewLaunchPageUrl() => NewTabUrl + "?accio-launch=" + Guid.NewGuid().ToString("N");
     public static string LoadDirectoryArgument(string extensionDirectory)
@@ -24,6 +24,7 @@ public static class ExtensionLaunchContract
     public static bool IsInitialPageArgument(string argument)
         => argument == "chrome://newtab/" || argument == NewTabUrl
            || Regex.IsMatch(argument, "\\A" + Regex.Escape(NewTabUrl) + "\\?accio-launch=[a-f0-9]{32}\\z");
+    public static void ValidateDirectory(string directory) => throw new NotImplementedException(); // SKELETON
     private static string Text(JsonElement parent, string name)
     {
         if (parent.ValueKind != JsonValueKind.Object || !parent.TryGetProperty(name, out JsonElement value)

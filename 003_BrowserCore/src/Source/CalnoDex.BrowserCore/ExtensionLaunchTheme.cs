@@ -8,6 +8,7 @@ public static class ExtensionLaunchTheme
 {
     public const string DirectoryName = "appearance-theme";
     private const int MaxBytes = 8192;
+    public static void ValidateDirectory(string directory) => throw new NotImplementedException(); // SKELETON
     private static void ExactFields(JsonElement element, string[] fields)
     {
         if (element.ValueKind != JsonValueKind.Object || fields.Any(field => !element.TryGetProperty(field, out _))

@@ -32,8 +32,8 @@ public sealed record FleetLocalSnapshot(
     FleetCheck DistributionSignature,
     FleetCheck Authenticode,
     FleetPolicyObservation Policy,
-    string EffectivePolicySha256,
-    FleetRollbackSelection? Rollback);
+    string EffectivePolicySha256 = null,
+    FleetRollbackSelection? Rollback = null);
 
 public sealed record FleetMarkerRequest(
     FleetMarkerKind Kind,

@@ -223,11 +223,3 @@ internal sealed partial class WindowsSigningReadinessEnvironment : ISigningReadi
         }
     }
 }
-
-public sealed record BrowserBrandingProcess(
-    int ProcessId,
-    long CreationFileTime,
-    string EnginePath,
-    string UserDataDirectory,
-    IReadOnlyList<string> Arguments,
-    bool Alive);
