@@ -24,7 +24,32 @@ public static class ExtensionLaunchContract
     public static bool IsInitialPageArgument(string argument)
         => argument == "chrome://newtab/" || argument == NewTabUrl
            || Regex.IsMatch(argument, "\\A" + Regex.Escape(NewTabUrl) + "\\?accio-launch=[a-f0-9]{32}\\z");
-    public static void ValidateDirectory(string directory) => throw new NotImplementedException(); // SKELETON
+    /// <summary>Checks the bundled extension folder: bounded manifest, required fields, icons, new-tab page and the key of <see cref="ExtensionId"/>.</summary>
+    public static void ValidateDirectory(string directory)
+    {
+        string root = Path.GetFullPath(directory);
+        LocalPaths.RejectLink(root);
+        string path = LocalPaths.Within(root, "manifest.json");
+        if (!File.Exists(path) || new FileInfo(path).Length is <= 0 or > MaxManifestBytes)
+            throw new InvalidDataException("No se puede cargar CalnoDex: manifest ausente o demasiado grande.");
+        using JsonDocument document = LocalPaths.ParseStrict(File.ReadAllBytes(path));
+        JsonElement manifest = document.RootElement;
+        if (manifest.ValueKind != JsonValueKind.Object || !manifest.TryGetProperty("manifest_version", out JsonElement version) || version.GetRawText() != "3")
+            throw new InvalidDataException("El manifest de CalnoDex debe ser manifest_version 3.");
+        Text(manifest, "name");
+        Text(manifest, "version");
+        if (Text(Object(manifest, "chrome_url_overrides"), "newtab") != "newtab.html")
+            throw new InvalidDataException("La nueva pestaña de CalnoDex no es la incluida.");
+        RequireFile(root, "newtab.html");
+        if (!manifest.TryGetProperty("icons", out JsonElement icons))
+            throw new InvalidDataException("El inventario de iconos de CalnoDex no es válido.");
+        RequireIcons(root, icons);
+        byte[] key;
+        try { key = Convert.FromBase64String(Text(manifest, "key")); }
+        catch (FormatException) { throw new InvalidDataException("Clave pública de CalnoDex no válida."); }
+        if (key.Length is 0 or > 4096 || IdFromPublicKey(key) != ExtensionId)
+            throw new InvalidDataException("La clave de la extensión no corresponde a CalnoDex.");
+    }
     private static string Text(JsonElement parent, string name)
     {
         if (parent.ValueKind != JsonValueKind.Object || !parent.TryGetProperty(name, out JsonElement value)

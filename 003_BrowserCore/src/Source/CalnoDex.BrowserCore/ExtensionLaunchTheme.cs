@@ -8,7 +8,27 @@ public static class ExtensionLaunchTheme
 {
     public const string DirectoryName = "appearance-theme";
     private const int MaxBytes = 8192;
-    public static void ValidateDirectory(string directory) => throw new NotImplementedException(); // SKELETON
+    /// <summary>Admits only theme metadata and the listed RGB colours.</summary>
+    public static void ValidateDirectory(string directory)
+    {
+        var path = LocalPaths.Within(directory, "manifest.json");
+        if (!File.Exists(path) || new FileInfo(path).Length is <= 0 or > MaxBytes)
+            throw new InvalidDataException("Tema CalnoDex ausente o demasiado grande.");
+        using var document = LocalPaths.ParseStrict(File.ReadAllBytes(path));
+        var root = document.RootElement;
+        ExactFields(root, ["manifest_version", "name", "version", "theme"]);
+        if (root.GetProperty("manifest_version").GetRawText() != "3" || root.GetProperty("name").ValueKind != JsonValueKind.String
+            || root.GetProperty("version").ValueKind != JsonValueKind.String)
+            throw new InvalidDataException("Metadatos del tema CalnoDex no válidos.");
+        var theme = root.GetProperty("theme");
+        ExactFields(theme, ["colors"]);
+        var colors = theme.GetProperty("colors");
+        ExactFields(colors, Colors);
+        foreach (var color in colors.EnumerateObject())
+            if (color.Value.ValueKind != JsonValueKind.Array || color.Value.GetArrayLength() != 3
+                || color.Value.EnumerateArray().Any(c => !c.TryGetInt32(out var value) || value is < 0 or > 255))
+                throw new InvalidDataException("Color del tema CalnoDex no válido: " + color.Name);
+    }
     private static void ExactFields(JsonElement element, string[] fields)
     {
         if (element.ValueKind != JsonValueKind.Object || fields.Any(field => !element.TryGetProperty(field, out _))
