@@ -56,7 +56,20 @@ public sealed class ExtensionGovernance
     public ExtensionGovernance() : this(new WindowsExtensionPolicyStore(), () => DateTimeOffset.UtcNow) { }
     internal ExtensionGovernance(IExtensionPolicyStore store, Func<DateTimeOffset> clock) { _store = store; _clock = clock; }
 
-    public static ExtensionGovernanceTarget VerifyTarget(string flavor, string channel, byte[] manifestBytes) => throw new NotImplementedException(); // SKELETON
+    public static ExtensionGovernanceTarget VerifyTarget(string flavor, string channel, byte[] manifestBytes)
+    {
+        if (manifestBytes is null || manifestBytes.Length is 0 or > MaxManifestBytes) throw Invalid("invalid-extension-manifest");
+        string? id = null;
+        try
+        {
+            using var doc = LocalPaths.ParseStrict(manifestBytes); var root = doc.RootElement;
+            if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("manifest_version", out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var version) && version == 3 && root.TryGetProperty("key", out var key) && key.ValueKind == JsonValueKind.String)
+                id = string.Concat(SHA256.HashData(Convert.FromBase64String(key.GetString()!)).Take(16).SelectMany(static b => new[] { (char)('a' + (b >> 4)), (char)('a' + (b & 15)) }));
+        }
+        catch (Exception e) when (e is JsonException or InvalidDataException or FormatException) { throw Invalid("invalid-extension-manifest"); }
+        if (id != IntegratedExtensionId) throw Invalid("invalid-extension-manifest");
+        return new(flavor, channel, Convert.ToHexStringLower(SHA256.HashData(manifestBytes)));
+    }
     public static bool IsExtensionId(string value) => value is not null && value.Length == 32 && value.All(static c => c is >= 'a' and <= 'p');
     internal static string Digest(string value) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(value)));
 
