@@ -32,6 +32,8 @@ if [ -z "${DISPLAY:-}" ]; then
 fi
 
 export WINEPREFIX="$root/out/wine" WINEDEBUG="${WINEDEBUG:--all}"
+# .NET's W^X double mapping of jitted code crashes under Wine when dynamic methods are freed.
+export DOTNET_EnableWriteXorExecute=0
 if [ ! -f "$WINEPREFIX/system.reg" ]; then
   mkdir -p "$WINEPREFIX"
   WINEDLLOVERRIDES="mscoree,mshtml=" "$wine" wineboot -i >/dev/null 2>&1
