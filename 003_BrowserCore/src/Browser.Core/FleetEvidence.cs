@@ -19,12 +19,7 @@ public sealed partial class FleetPinnedMarkerVerifier
     private bool Verify(FleetMarkerRequest request)
     {
         if (request is null || !_allowedKinds.Contains(request.Kind) || request.Envelope.Length is 0 or > FleetReadiness.MaxMarkerBytes) return false;
-        using var envelope = LocalPaths.ParseStrict(request.Envelope.ToArray()); var root = envelope.RootElement;
-        ProductUpdateVerifier.ExactFields(root, "schemaVersion", "keyId", "algorithm", "payload", "signature");
-        if (root.GetProperty("schemaVersion").GetInt32() != 1 || root.GetProperty("keyId").GetString() != _keyId || root.GetProperty("algorithm").GetString() != "RSA-PSS-SHA256") return false;
-        var payload = Convert.FromBase64String(root.GetProperty("payload").GetString()!); var signature = Convert.FromBase64String(root.GetProperty("signature").GetString()!);
-        using var rsa = RSA.Create(); rsa.ImportFromPem(_publicKeyPem);
-        if (rsa.KeySize < 3072 || !rsa.VerifyData(payload, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pss)) return false;
+        var payload = ProductUpdateVerifier.SignedPayload(request.Envelope.ToArray(), _keyId, _publicKeyPem);
         using var document = LocalPaths.ParseStrict(payload); var p = document.RootElement;
         var rollback = request.Kind == FleetMarkerKind.RollbackReadiness;
         string[] fields = ["kind", "productVersion", "chromiumVersion", "revision", "sourceRevision", "buildFlavor", "channel", "packageSha256", "releaseSequence", "issuedUtc", "expiresUtc"];

@@ -47,18 +47,24 @@ public sealed class ProductUpdateVerifier
         ValidatePolicy(policy);
         if (IsDevelopmentKey && policy.Channel != TestChannel) throw new InvalidDataException("Una clave de desarrollo solo es válida para el canal test.");
         if (envelope.Length > MaxManifestBytes) throw new InvalidDataException("Manifiesto demasiado grande.");
-        using var doc = LocalPaths.ParseStrict(envelope); ExactFields(doc.RootElement, "schemaVersion","keyId","algorithm","payload","signature");
-        var root = doc.RootElement;
-        if (root.GetProperty("schemaVersion").GetInt32() != 1 || root.GetProperty("keyId").GetString() != _keyId || root.GetProperty("algorithm").GetString() != "RSA-PSS-SHA256") throw new InvalidDataException("Firma o clave no admitida.");
-        byte[] payload, signature;
-        try { payload = Convert.FromBase64String(root.GetProperty("payload").GetString()!); signature = Convert.FromBase64String(root.GetProperty("signature").GetString()!); } catch (FormatException) { throw new InvalidDataException("Sobre de firma no válido."); }
-        using var rsa = RSA.Create(); rsa.ImportFromPem(_pem);
-        if (rsa.KeySize < 3072 || !rsa.VerifyData(payload, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pss)) throw new InvalidDataException("Firma de distribución no válida.");
+        var payload = SignedPayload(envelope, _keyId, _pem);
         using var payloadDoc = LocalPaths.ParseStrict(payload);
         ExactFields(payloadDoc.RootElement, "schemaVersion","buildFlavor","channel","releaseSequence","productVersion","chromiumVersion","chromiumPosition","sourceRevision","patchsetVersion","minLauncherVersion","publishedUtc","expiresUtc","archiveUrl","archiveSha256","archiveSize","expandedSize","windowsBuilt","windowsValidated","authenticodeStatus","files");
         var release = JsonSerializer.Deserialize<ProductRelease>(payloadDoc.RootElement, new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase }) ?? throw new InvalidDataException("Payload no válido.");
         ValidateRelease(release, policy, now, cached);
         return release;
+    }
+    /// <summary>Checks the signed envelope against the pinned key and returns its payload.</summary>
+    internal static byte[] SignedPayload(byte[] envelope, string keyId, string pem)
+    {
+        using var doc = LocalPaths.ParseStrict(envelope); ExactFields(doc.RootElement, "schemaVersion","keyId","algorithm","payload","signature");
+        var root = doc.RootElement;
+        if (root.GetProperty("schemaVersion").GetInt32() != 1 || root.GetProperty("keyId").GetString() != keyId || root.GetProperty("algorithm").GetString() != "RSA-PSS-SHA256") throw new InvalidDataException("Firma o clave no admitida.");
+        byte[] payload, signature;
+        try { payload = Convert.FromBase64String(root.GetProperty("payload").GetString()!); signature = Convert.FromBase64String(root.GetProperty("signature").GetString()!); } catch (FormatException) { throw new InvalidDataException("Sobre de firma no válido."); }
+        using var rsa = RSA.Create(); rsa.ImportFromPem(pem);
+        if (rsa.KeySize < 3072 || !rsa.VerifyData(payload, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pss)) throw new InvalidDataException("Firma de distribución no válida.");
+        return payload;
     }
     internal static void ExactFields(JsonElement value, params string[] names) { if (value.ValueKind != JsonValueKind.Object || value.EnumerateObject().Count() != names.Length || names.Any(name => !value.TryGetProperty(name, out _))) throw new InvalidDataException("Campos JSON no admitidos."); }
     public static void ValidatePolicy(ProductUpdatePolicy p) { if (p.BuildFlavor is not (ForkFlavor or StockFlavor) || p.Channel is not ("pilot" or "stable" or TestChannel) || (p.Channel == TestChannel && p.BuildFlavor != ForkFlavor) || !IsVersion(p.LauncherVersion) || !SafeHttps(p.Origin) || p.Origin.AbsolutePath != "/") throw new InvalidDataException("Política de actualización no válida."); }
