@@ -64,7 +64,7 @@ public sealed class ExtensionGovernance
         {
             using var doc = LocalPaths.ParseStrict(manifestBytes); var root = doc.RootElement;
             if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("manifest_version", out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var version) && version == 3 && root.TryGetProperty("key", out var key) && key.ValueKind == JsonValueKind.String)
-                id = string.Concat(SHA256.HashData(Convert.FromBase64String(key.GetString()!)).Take(16).SelectMany(static b => new[] { (char)('a' + (b >> 4)), (char)('a' + (b & 15)) }));
+                id = ExtensionLaunchContract.IdFromPublicKey(Convert.FromBase64String(key.GetString()!));
         }
         catch (Exception e) when (e is JsonException or InvalidDataException or FormatException) { throw Invalid("invalid-extension-manifest"); }
         if (id != IntegratedExtensionId) throw Invalid("invalid-extension-manifest");

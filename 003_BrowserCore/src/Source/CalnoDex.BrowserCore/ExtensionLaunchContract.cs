@@ -82,7 +82,7 @@ public static class ExtensionLaunchContract
         if (!File.Exists(path) || new FileInfo(path).Length == 0)
             throw new InvalidDataException("No se puede cargar CalnoDex: archivo local requerido ausente o vacío: " + relative);
     }
-    private static string IdFromPublicKey(byte[] publicKey)
+    internal static string IdFromPublicKey(byte[] publicKey)
         => string.Concat(System.Security.Cryptography.SHA256.HashData(publicKey).Take(16)
             .SelectMany(b => new[] { (char)('a' + (b >> 4)), (char)('a' + (b & 15)) }));
 }
