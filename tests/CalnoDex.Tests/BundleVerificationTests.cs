@@ -10,7 +10,9 @@ public sealed class BundleVerificationTests
     public async Task VerifiesBundleWithItsVersionAndRevision()
     {
         using var folder = new TestFolder();
-        var installation = await BrowserInstallation.VerifyAsync(TestBundle.Create(folder.Combine("bundle")));
+        var bundle = TestBundle.Create(folder.Combine("bundle"));
+        TestBundle.Write(bundle, "chromium/Dictionaries/es-ES-3-0.bdic", [1]); // downloaded by Chromium beside chrome.exe
+        var installation = await BrowserInstallation.VerifyAsync(bundle);
         Assert.Equal((TestBundle.Version, TestBundle.Revision), (installation.Version, installation.Revision));
     }
 

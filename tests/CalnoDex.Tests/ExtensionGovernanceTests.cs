@@ -48,6 +48,14 @@ public sealed class ExtensionGovernanceTests
     }
 
     [Fact]
+    public void Full_allow_and_block_lists_make_a_valid_policy()
+    {
+        static string Id(int i) => new string('a', 30) + (char)('a' + i / 16) + (char)('a' + i % 16);
+        var plan = Governance(new Store()).Prepare(new([.. Enumerable.Range(0, 100).Select(Id)], [.. Enumerable.Range(100, 100).Select(Id)], true), Target());
+        Assert.Equal((101, 100), (plan.AllowCount, plan.BlockCount));
+    }
+
+    [Fact]
     public void An_administrator_policy_refuses_the_plan()
     {
         var governance = Governance(new Store { Administrator = true });

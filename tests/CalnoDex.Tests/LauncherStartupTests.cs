@@ -26,6 +26,13 @@ public sealed class LauncherStartupTests
         Assert.Equal(url, parsed.Url);
     }
 
+    [Fact]
+    public void A_link_longer_once_escaped_still_passes_the_launch_check()
+    {
+        var parsed = StartupArguments.Parse(["--windows-url", "https://sede.example/tramite?q=" + new string('ñ', 400)]);
+        Assert.StartsWith("https://sede.example/tramite?q=%C3%B1", WindowsIntegrationPlan.ReadWindowsUrlArgument(["--windows-url", parsed.Url!]));
+    }
+
     [Theory]
     [InlineData(new string[0], "launch " + DefaultProfile + " private=False")]
     [InlineData(new[] { "--private" }, "launch " + DefaultProfile + " private=True")]

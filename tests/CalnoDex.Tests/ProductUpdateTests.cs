@@ -75,6 +75,23 @@ public sealed class ProductUpdateTests
             await Assert.ThrowsAsync<InvalidDataException>(() => LocalProductBundle.CurrentAsync(bundle, TestPolicy, verifier, default));
     }
 
+    sealed class Feed(byte[] envelope) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new ByteArrayContent(envelope), RequestMessage = request });
+    }
+
+    [Fact]
+    public async Task AFeedWithNothingNewKeepsTheSelectedRelease()
+    {
+        using var folder = new TestFolder();
+        var envelope = SignedBundle(folder.Combine("packages", "1"), DateTimeOffset.UtcNow.AddHours(-1), "prod-test", "pilot");
+        File.WriteAllText(folder.Combine("selected.json"), """{"selectedSequence":1,"highWaterSequence":1}""");
+        var updater = new ProductUpdater(TestPolicy with { Channel = "pilot" }, folder.Path, new ProductUpdateVerifier("prod-test", Pem));
+        var installation = await updater.UpdateWithClientAsync(new HttpClient(new Feed(envelope)), new Uri("https://updates.example/feed.json"));
+        Assert.Equal(folder.Combine("packages", "1"), installation.Directory);
+    }
+
     [Fact]
     public async Task RollbackNeedsConsent()
     {

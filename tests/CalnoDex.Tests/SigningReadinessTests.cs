@@ -11,13 +11,13 @@ public sealed class SigningReadinessTests
 
     private sealed class Machine : ISigningReadinessEnvironment
     {
-        public ushort HelperMachine = 0x8664; public string HostPath = Helper;
+        public ushort HelperMachine = 0x8664; public string HostPath = Helper, AfirmaCommand = "\"C:\\Program Files\\AutoFirma\\AutoFirma.exe\" \"%1\"";
         public bool IsWindows => true;
         public bool Is64BitOperatingSystem => true;
         public string LocalApplicationData => AppData;
         public AutoFirmaProtocolStatus ProbeAutoFirmaMarker() => AutoFirmaProtocolStatus.Registered;
         public ProtocolRegistration ReadEffectiveAutoFirmaProtocol(CancellationToken ct) =>
-            new(SigningReadinessState.Configured, true, "\"C:\\Program Files\\AutoFirma\\AutoFirma.exe\" \"%1\"");
+            new(SigningReadinessState.Configured, true, AfirmaCommand);
         public ExecutableObservation InspectExecutable(string path, bool readVersionAndHash, CancellationToken ct) => path switch
         {
             @"C:\Program Files\AutoFirma\AutoFirma.exe" => new(SigningReadinessState.Configured, 0x8664),
@@ -40,10 +40,12 @@ public sealed class SigningReadinessTests
     private static Task<SigningReadinessReport> Probe(Machine machine, bool consent = true) =>
         SigningReadiness.ProbeAsync(new SigningReadinessOptions(Bundle, consent, HelperSha, new Version(1, 2, 3, 4), Csp), machine);
 
-    [Fact]
-    public async Task A_consistent_machine_is_configured()
+    [Theory]
+    [InlineData("\"C:\\Program Files\\AutoFirma\\AutoFirma.exe\" \"%1\"")]
+    [InlineData("C:\\Program Files\\AutoFirma\\AutoFirma.exe \"%1\"")] // unquoted, as the AutoFirma installer writes it
+    public async Task A_consistent_machine_is_configured(string afirmaCommand)
     {
-        var report = await Probe(new Machine());
+        var report = await Probe(new Machine { AfirmaCommand = afirmaCommand });
         Assert.Equal(SigningReadinessState.Configured, report.State);
         Assert.Equal("1.2.3.4", report.HelperFileVersion);
         Assert.All(report.Checks.Take(7), c => Assert.Equal(SigningReadinessState.Configured, c.State));

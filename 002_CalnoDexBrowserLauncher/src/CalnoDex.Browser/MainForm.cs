@@ -15,7 +15,7 @@ namespace CalnoDex.BrowserLauncher;
 internal sealed class MainForm : Form
 {
     private enum Phase { Verifying, Ready, Launching, Updating, Cancelled, Failed }
-    private readonly CheckBox _autoUpdates = new() { Text = "Actualizar Chromium en segundo plano", AutoSize = true, Checked = true, Dock = DockStyle.Top };
+    private readonly CheckBox _autoUpdates = new() { Text = "Actualizar Chromium en segundo plano", AutoSize = true, Checked = true, Enabled = false, Dock = DockStyle.Top };
     private readonly Label _backgroundStatus = Theme.Label("Comprobación automática pendiente · cada seis horas", 9.0F);
     private readonly Button _pauseDownload = Theme.Button("Pausar descarga en curso");
     private readonly Button _hideToTray = Theme.Button("Mantener en la bandeja");
@@ -100,6 +100,7 @@ internal sealed class MainForm : Form
             _settingBackground = true;
             _lastBackgroundEnabled = _backgroundPreferences.Read().Enabled;
             _autoUpdates.Checked = _lastBackgroundEnabled;
+            _autoUpdates.Enabled = true;
             _settingBackground = false;
             _backgroundStatus.Text = _lastBackgroundEnabled ? "Activadas · primera comprobación en 30 segundos" : "Pausadas · no se hacen descargas automáticas";
             _updateTimer.Start();
@@ -284,7 +285,7 @@ internal sealed class MainForm : Form
         SetPhase(Phase.Verifying, "Comprobando integridad de la distribución…", "Validación de los hashes del manifiesto y los archivos de Chromium. No se abrirá ninguna ventana automáticamente.");
         _addProfile.Click += AddProfile;
         _openNormal.Click += async (_, _) => await LaunchAsync(false);
-        _openPrivate.Click += async (_, _) => await LaunchAsync(true);
+        _openPrivate.Click += async (_, _) => { if (ProfileManagerForm.ConfirmPrivate(this)) await LaunchAsync(true); };
         _cancel.Click += (_, _) =>
         {
             _cancel.Enabled = false;
@@ -973,8 +974,7 @@ internal sealed class MainForm : Form
                 var title = action == "windows-register" ? "Registrar las capacidades HTTP/HTTPS de CalnoDex en HKCU" : "Retirar únicamente el registro exacto generado por esta instalación";
                     if (MessageBox.Show(this, title + "\n\n" + plan.Scope + ".\nLa elección de predeterminado sigue en Windows. No se tocan UserChoice, certificados ni políticas ajenas.\n\n¿Continuar?", "CalnoDex · Confirmar integración", MessageBoxButtons.OKCancel, MessageBoxIcon.Information, MessageBoxDefaultButton.Button2) != DialogResult.OK) return;
                 var result = action == "windows-register" ? await plan.RegisterAsync(true, operation.Token) : await plan.RemoveAsync(true, operation.Token);
-                _lastWindowsPlan = plan;
-                _lastWindowsReceipt = result.Receipt;
+                if (result.Receipt is not null) { _lastWindowsPlan = plan; _lastWindowsReceipt = result.Receipt; }
                 _professionalStatus.Text = result.Code + $" · rollback bloqueado: {result.RollbackBlocked}. Registrar no acredita predeterminado ni aceptación Windows.";
             }
             operation.Token.ThrowIfCancellationRequested();

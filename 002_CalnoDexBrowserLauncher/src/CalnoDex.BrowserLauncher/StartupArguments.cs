@@ -16,7 +16,7 @@ internal sealed record StartupArguments(StartupMode Mode, string? Url)
         [] => new(StartupMode.Normal, null),
         [PrivateFlag] => new(StartupMode.Private, null),
         [SettingsFlag] => new(StartupMode.Settings, null),
-        ["--windows-url", _] => new(StartupMode.WindowsUrl, WindowsIntegrationPlan.ReadWindowsUrlArgument(args)),
+        ["--windows-url", var url] when WindowsIntegrationPlan.ReadWindowsUrlArgument(args) is not null => new(StartupMode.WindowsUrl, url),
         _ => throw new ArgumentException("Argumentos de inicio no admitidos. Usa --private, --settings o --windows-url <dirección>.")
     };
 

@@ -84,6 +84,7 @@ public sealed class ProductUpdater
         await using var stream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
         var envelope = await ReadBoundedAsync(stream, 4_000_000, ct).ConfigureAwait(false);
         var release = _verifier.Verify(envelope, _policy, DateTimeOffset.UtcNow, false);
+        if (current is not null && release.ReleaseSequence == state!.SelectedSequence && release.ArchiveSha256 == current.Release.ArchiveSha256) return current;
         if (state is not null && release.ReleaseSequence <= state.HighWaterSequence) throw new InvalidDataException("Replay o retroceso de secuencia rechazado.");
         if (current is not null && (ProductUpdateVerifier.CompareVersions(release.ProductVersion, current.Release.ProductVersion) <= 0 ||
             ProductUpdateVerifier.CompareVersions(release.ChromiumVersion, current.Release.ChromiumVersion) < 0 ||

@@ -44,7 +44,7 @@ public sealed class BrowserInstallation
         if (!known.Contains("chromium/chrome.exe") || !known.Contains("extension/manifest.json")) throw new InvalidDataException("Paquete incompleto.");
         // No aceptar descargas, extensiones añadidas o hardlinks escondidos fuera del manifiesto.
 		stage = BrowserFailureStage.EngineInventory;
-		foreach (var file in EnumerateWithoutLinks(LocalPaths.Within(directory, "chromium"))) { var relative = Path.GetRelativePath(directory, file).Replace('\\', '/'); if (!known.Contains(relative)) throw new InvalidDataException("Archivo no registrado en el motor: " + relative); }
+		foreach (var file in EnumerateWithoutLinks(LocalPaths.Within(directory, "chromium"))) { var relative = Path.GetRelativePath(directory, file).Replace('\\', '/'); if (!known.Contains(relative) && !EngineRuntimeData.IsDictionaryFile(relative)) throw new InvalidDataException("Archivo no registrado en el motor: " + relative); }
 		stage = BrowserFailureStage.ExtensionInventory;
 		foreach (var file in EnumerateWithoutLinks(LocalPaths.Within(directory, "extension"))) if (!known.Contains(Path.GetRelativePath(directory,file).Replace('\\','/'))) throw new InvalidDataException("Extensión alterada.");
 		stage = BrowserFailureStage.EngineExecutable;

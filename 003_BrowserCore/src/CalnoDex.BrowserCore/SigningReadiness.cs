@@ -236,7 +236,7 @@ public static class SigningReadiness
 		}
 		else
 		{
-			var space = trimmed.IndexOf(' ');
+			var space = trimmed.LastIndexOf(' ');
 			if (space < 0) return false;
 			file = trimmed[..space];
 			arguments = trimmed[(space + 1)..].Trim();

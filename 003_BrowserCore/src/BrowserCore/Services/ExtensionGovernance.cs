@@ -107,7 +107,7 @@ public sealed class ExtensionGovernance
             int count = 0; bool integrated = false; int allow = 0, block = 0;
             foreach (var p in doc.RootElement.EnumerateObject())
             {
-                if (++count > MaxIdsPerList + 2 || (p.Name != "*" && !IsExtensionId(p.Name)) || p.Value.ValueKind != JsonValueKind.Object || p.Value.EnumerateObject().Count() != 1 || !p.Value.TryGetProperty("installation_mode", out var mode) || mode.ValueKind != JsonValueKind.String || mode.GetString() is not ("allowed" or "blocked")) throw Invalid("invalid-policy-rule");
+                if (++count > 2 * MaxIdsPerList + 2 || (p.Name != "*" && !IsExtensionId(p.Name)) || p.Value.ValueKind != JsonValueKind.Object || p.Value.EnumerateObject().Count() != 1 || !p.Value.TryGetProperty("installation_mode", out var mode) || mode.ValueKind != JsonValueKind.String || mode.GetString() is not ("allowed" or "blocked")) throw Invalid("invalid-policy-rule");
                 if (p.Name != "*") { if (mode.GetString() == "allowed") allow++; else block++; if (allow > MaxIdsPerList + 1 || block > MaxIdsPerList) throw Invalid("policy-list-limit"); }
                 if (p.Name == IntegratedExtensionId) { if (mode.GetString() != "allowed") throw Invalid("integrated-block-forbidden"); integrated = true; }
                 if (p.Name == "*" && mode.GetString() != "blocked") throw Invalid("invalid-default-rule");
