@@ -13,8 +13,8 @@ fi
 
 rm -rf "$out"
 mkdir -p "$out/chromium"
-dotnet publish "$root/002_CalnoDexBrowserLauncher/CalnoDex.Browser.csproj" -c Release -r win-x64 --self-contained -o "$out"
-dotnet publish "$root/001_src/CalnoDex.SigningHost.csproj" -c Release -r win-x64 --self-contained -o "$out/signing-host"
+dotnet publish "$root/src/CalnoDex.BrowserLauncher/CalnoDex.Browser.csproj" -c Release -r win-x64 --self-contained -o "$out"
+dotnet publish "$root/src/CalnoDex.SigningHost/CalnoDex.SigningHost.csproj" -c Release -r win-x64 --self-contained -o "$out/signing-host"
 cp -R "$root/extension" "$out/extension"
 printf '%s\n' '{"schemaVersion":1,"buildFlavor":"chromium-upstream","channel":"snapshot","bundledTools":true}' > "$out/product-runtime.json"
 x86_64-w64-mingw32-gcc -O2 -s -municode -mwindows -Wl,--no-insert-timestamp \
