@@ -9,7 +9,7 @@ internal sealed class CertificateDialog : Form
     private readonly CheckBox _machine = new() { Text = "Incluir también el almacén Personal del equipo (LocalMachine)", AutoSize = true, Dock = DockStyle.Top };
     private readonly Button _query = Theme.Button("&Consultar", true);
     private readonly Button _autoFirma = Theme.Button("Comprobar &AutoFirma");
-    private readonly TextBox _search = new() { Width = 300, MaxLength = CertificatePresentation10.MaxQueryChars, PlaceholderText = "Buscar por titular, emisor, serie o huella", AccessibleName = "Buscar certificados", Margin = new Padding(0, 8, 10, 6) };
+    private readonly TextBox _search = new() { Width = 300, MaxLength = CertificatePresentation.MaxQueryChars, PlaceholderText = "Buscar por titular, emisor, serie o huella", AccessibleName = "Buscar certificados", Margin = new Padding(0, 8, 10, 6) };
     private readonly ListView _list = new() { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, MultiSelect = false, HideSelection = false, AccessibleName = "Metadatos de certificados" };
     private readonly Label _status = Theme.Label("Sin consultar. No se ha leído ningún almacén.", 9.5F, true);
     private readonly Label _autoFirmaStatus = Theme.Label("AutoFirma: sin comprobar.", 9F);
@@ -100,11 +100,11 @@ internal sealed class CertificateDialog : Form
         var now = DateTimeOffset.UtcNow;
         foreach (var c in _result?.Certificates ?? [])
         {
-            if (!CertificatePresentation10.Matches(c, _search.Text)) continue;
+            if (!CertificatePresentation.Matches(c, _search.Text)) continue;
             _list.Items.Add(new ListViewItem([
                 c.Subject, c.Issuer, c.Store,
-                CertificatePresentation10.ReadableUtc(c.NotBeforeUtc), CertificatePresentation10.ReadableUtc(c.NotAfterUtc),
-                CertificatePresentation10.DateNotice(c, now),
+                CertificatePresentation.ReadableUtc(c.NotBeforeUtc), CertificatePresentation.ReadableUtc(c.NotAfterUtc),
+                CertificatePresentation.DateNotice(c, now),
                 c.SigningUsage switch
                 {
                     CertificateSigningUsage.Available => "Declarado",

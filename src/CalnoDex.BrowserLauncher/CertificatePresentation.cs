@@ -7,7 +7,7 @@ using CalnoDex.BrowserCore;
 namespace CalnoDex.BrowserLauncher;
 
 /// <summary>Presentation/search helpers over already-local metadata. No key reads, URLs or sessions.</summary>
-internal static class CertificatePresentation10
+internal static class CertificatePresentation
 {
     internal const int MaxQueryChars = 120;
 

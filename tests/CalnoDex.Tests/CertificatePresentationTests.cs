@@ -15,9 +15,9 @@ public sealed class CertificatePresentationTests
     [InlineData("jose nunez", 0, true)]
     [InlineData("NÚÑEZ fnmt currentuser", 0, true)]
     [InlineData("jose garcia", 0, false)]
-    [InlineData("jose", CertificatePresentation10.MaxQueryChars + 1, false)]
+    [InlineData("jose", CertificatePresentation.MaxQueryChars + 1, false)]
     public void MatchesEveryWordIgnoringAccentsAndRefusesLongQueries(string query, int padTo, bool expected) =>
-        Assert.Equal(expected, CertificatePresentation10.Matches(Certificate(Now.AddYears(-1), Now.AddYears(1)), query.PadRight(padTo)));
+        Assert.Equal(expected, CertificatePresentation.Matches(Certificate(Now.AddYears(-1), Now.AddYears(1)), query.PadRight(padTo)));
 
     [Theory]
     [InlineData(-48, -1, "Caducado por fecha")]
@@ -26,5 +26,5 @@ public sealed class CertificatePresentationTests
     [InlineData(-48, 29.5 * 24, "Caduca en 30 días (solo fecha)")]
     [InlineData(-48, 30.5 * 24, "Dentro de fechas declaradas")]
     public void DateNoticeFollowsTheDeclaredDates(double notBeforeHours, double notAfterHours, string expected) =>
-        Assert.Equal(expected, CertificatePresentation10.DateNotice(Certificate(Now.AddHours(notBeforeHours), Now.AddHours(notAfterHours)), Now));
+        Assert.Equal(expected, CertificatePresentation.DateNotice(Certificate(Now.AddHours(notBeforeHours), Now.AddHours(notAfterHours)), Now));
 }
