@@ -70,15 +70,15 @@ public static class ProfilePresentation
         ct.ThrowIfCancellationRequested();
         if (!explicitLocalConsent)
             throw new InvalidOperationException("Crear el perfil requiere una acción local explícita.");
-        using var _ = PinCatalogAncestors(runtimeProfileDirectory);
+        using var catalogPins = PinCatalogAncestors(runtimeProfileDirectory);
         string directory = ProfileSafety.CanonicalLocalPath(runtimeProfileDirectory, allowMissingFinal: true);
         IReadOnlyList<LocalProfile> existing = ReadCatalog(directory);
         string canonicalName = ValidateName(name, existing);
         if (existing.Count >= MaximumProfiles)
             throw new InvalidOperationException("Máximo de 20 perfiles locales.");
         ct.ThrowIfCancellationRequested();
-        Directory.CreateDirectory(directory); _.Pin(directory);
-        using var __ = PinCatalogAncestors(directory);
+        Directory.CreateDirectory(directory); catalogPins.Pin(directory);
+        using var directoryPins = PinCatalogAncestors(directory);
         string gateCandidate = Path.Combine(directory, ".calnodex-startup.lock");
         ProfileSafety.Attributes(gateCandidate);
         string gate = LocalPaths.Within(directory, ".calnodex-startup.lock");

@@ -34,9 +34,9 @@ public sealed class ProfileStore
         profiles.Add(profile);
         Directory.CreateDirectory(_root);
         LocalPaths.RejectLink(_root);
-        var temporalPath = LocalPaths.Within(_root, $"profiles-{Guid.NewGuid():N}.tmp");
-        try { File.WriteAllBytes(temporalPath, JsonSerializer.SerializeToUtf8Bytes(profiles, LocalPaths.JsonOptions)); File.Move(temporalPath, LocalPaths.Within(_root, "profiles.json"), true); }
-        finally { if (File.Exists(temporalPath)) File.Delete(temporalPath); }
+        var temporaryPath = LocalPaths.Within(_root, $"profiles-{Guid.NewGuid():N}.tmp");
+        try { File.WriteAllBytes(temporaryPath, JsonSerializer.SerializeToUtf8Bytes(profiles, LocalPaths.JsonOptions)); File.Move(temporaryPath, LocalPaths.Within(_root, "profiles.json"), true); }
+        finally { if (File.Exists(temporaryPath)) File.Delete(temporaryPath); }
         return profile;
     }
     public string DirectoryFor(LocalProfile profile)

@@ -140,11 +140,11 @@ public static class SigningReadiness
 				helperState = SigningReadinessState.Invalid;
 		}
 		checks.Add(Check("bundled-helper", helperState, helperState == SigningReadinessState.Configured ? "bundle-path-and-approved-digest-match-not-authenticode" : "helper-bundle-digest-not-verified"));
-		var version = helper.State == SigningReadinessState.Configured
+		var versionState = helper.State == SigningReadinessState.Configured
 			? helper.Version == null || options.ExpectedHelperFileVersion == null ? SigningReadinessState.NotChecked
 				: IsFileVersion(helper.Version) && helper.Version == options.ExpectedHelperFileVersion ? SigningReadinessState.Configured : SigningReadinessState.Invalid
 			: Normalize(helper.State);
-		checks.Add(Check("helper-version", version, version == SigningReadinessState.Configured ? "file-version-matches-not-runtime-handshake" : "helper-file-version-not-verified"));
+		checks.Add(Check("helper-version", versionState, versionState == SigningReadinessState.Configured ? "file-version-matches-not-runtime-handshake" : "helper-file-version-not-verified"));
 
 		ct.ThrowIfCancellationRequested();
 		var identityRead = environment.ReadSmallFile(manifestPath, ct);

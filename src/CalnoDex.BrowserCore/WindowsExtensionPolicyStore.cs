@@ -29,7 +29,7 @@ internal sealed class WindowsExtensionPolicyStore : IExtensionPolicyStore
         ? ReadWindows(ct) : new("unsupported", null, false, false, false);
     [System.Runtime.Versioning.SupportedOSPlatform("windows")] private static ExtensionPolicySnapshot ReadWindows(CancellationToken ct)
     {
-        List<string> topology = []; string? hklm = null; bool admin = false; bool other = false;
+        List<string> topology = []; string? userSettings = null; bool admin = false; bool other = false;
         foreach (RegistryView view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
             foreach (RegistryHive hive in new[] { RegistryHive.CurrentUser, RegistryHive.LocalMachine })
             {
@@ -52,10 +52,10 @@ internal sealed class WindowsExtensionPolicyStore : IExtensionPolicyStore
                 other |= values.Any(n => !n.Equals("ExtensionSettings", StringComparison.OrdinalIgnoreCase)) || keys.Length != 0;
                 string? setting = values.Any(n => n.Equals("ExtensionSettings", StringComparison.OrdinalIgnoreCase))
                     ? ReadBoundedSettings(product!) : null;
-                if (view == RegistryView.Registry64) hklm = setting;
-                else if (setting != hklm) other = true;
+                if (view == RegistryView.Registry64) userSettings = setting;
+                else if (setting != userSettings) other = true;
             }
-        return new(ExtensionGovernance.Digest(System.Text.Json.JsonSerializer.Serialize(topology)), hklm, admin, other);
+        return new(ExtensionGovernance.Digest(System.Text.Json.JsonSerializer.Serialize(topology)), userSettings, admin, other);
     }
     [System.Runtime.Versioning.SupportedOSPlatform("windows")] private static string[] ReadNames(RegistryKey key, bool values, CancellationToken ct)
     {

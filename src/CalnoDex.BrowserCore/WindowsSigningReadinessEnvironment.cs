@@ -152,14 +152,14 @@ internal sealed partial class WindowsSigningReadinessEnvironment : ISigningReadi
     private static void VerifyLocalRegularPath(string path)
     {
         if (!OperatingSystem.IsWindows() ||
-            !SigningReadiness.TryCanonicalLocalPath(path, out var root))
+            !SigningReadiness.TryCanonicalLocalPath(path, out var canonical))
             throw new InvalidDataException();
 
-        var drive = new DriveInfo(root[..3]);
+        var drive = new DriveInfo(canonical[..3]);
         if (drive.DriveType != DriveType.Fixed)
             throw new InvalidDataException();
 
-        string? current = root;
+        string? current = canonical;
         var inspected = 0;
         while (current is not null)
         {
@@ -168,7 +168,7 @@ internal sealed partial class WindowsSigningReadinessEnvironment : ISigningReadi
             var attributes = File.GetAttributes(current);
             if ((attributes & FileAttributes.ReparsePoint) is not 0)
                 throw new InvalidDataException();
-            if (current == root && (attributes & FileAttributes.Directory) is not 0)
+            if (current == canonical && (attributes & FileAttributes.Directory) is not 0)
                 throw new InvalidDataException();
             current = Path.GetDirectoryName(current);
         }

@@ -16,18 +16,18 @@ internal static class CertificatePresentation
         // Combining marks are removed from the normalized value rather than
         // converted to spaces; control and format characters count as one
         // separator.
-        var bytes = new StringBuilder();
+        var builder = new StringBuilder();
         var decomposed = value.Normalize(NormalizationForm.FormD);
         for (var i = 0; i < decomposed.Length; i++)
         {
             var character = decomposed[i];
             var category = CharUnicodeInfo.GetUnicodeCategory(character);
             if (category == UnicodeCategory.NonSpacingMark) continue;
-            bytes.Append(category is UnicodeCategory.Control or UnicodeCategory.Format
+            builder.Append(category is UnicodeCategory.Control or UnicodeCategory.Format
                 ? ' '
                 : character);
         }
-        return bytes.ToString().ToLowerInvariant();
+        return builder.ToString().ToLowerInvariant();
     }
 
     internal static bool Matches(LocalCertificateMetadata certificate, string query)

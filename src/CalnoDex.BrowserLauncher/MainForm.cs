@@ -917,8 +917,8 @@ internal sealed class MainForm : Form
                 var files = inventory.Files;
                 if (!string.Equals(bundle, current.Directory, StringComparison.OrdinalIgnoreCase))
                 {
-                    var runtime = await ReadVerifiedInventoryAsync(current.Directory, operation.Token);
-                    files = inventory.Files.Where(f => !f.Name.StartsWith("chromium/", StringComparison.Ordinal)).Concat(runtime.Files.Where(f => f.Name.StartsWith("chromium/", StringComparison.Ordinal))).ToList();
+                    var runtimeInventory = await ReadVerifiedInventoryAsync(current.Directory, operation.Token);
+                    files = inventory.Files.Where(f => !f.Name.StartsWith("chromium/", StringComparison.Ordinal)).Concat(runtimeInventory.Files.Where(f => f.Name.StartsWith("chromium/", StringComparison.Ordinal))).ToList();
                 }
                 var report = await FleetReadiness.CollectAsync(new FleetReadinessRequest(new FleetProductIdentity(BrowserProductVersion, current.Version, current.Revision, null, Runtime.Configuration.BuildFlavor, Runtime.Configuration.Channel, FleetReadiness.ComputeInventoryFingerprint(files, operation.Token), 0), new FleetPolicyExpectation(false, false, null)), null, null, operation.Token);
                 _professionalExport = System.Text.Encoding.UTF8.GetString(FleetReadiness.Export(report, true, true, operation.Token));

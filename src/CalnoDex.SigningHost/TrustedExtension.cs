@@ -10,13 +10,13 @@ public static class TrustedExtension
     public static string ComputeId(string publicKeyBase64)
     {
         byte[] digest = SHA256.HashData(Convert.FromBase64String(publicKeyBase64));
-        Span<char> alphabet = stackalloc char[32];
+        Span<char> id = stackalloc char[32];
         for (int index = 0; index < 16; index++)
         {
-            alphabet[index * 2] = (char)('a' + (digest[index] >> 4));
-            alphabet[index * 2 + 1] = (char)('a' + (digest[index] & 0x0F));
+            id[index * 2] = (char)('a' + (digest[index] >> 4));
+            id[index * 2 + 1] = (char)('a' + (digest[index] & 0x0F));
         }
-        return new string(alphabet);
+        return new string(id);
     }
 
     public static string ReadBundledId()
