@@ -27,8 +27,7 @@ public static class AutoFirmaDetection
                         protocol.GetValueNames().Contains("URL Protocol", StringComparer.OrdinalIgnoreCase);
                     if (registered)
                     {
-                        var kind = protocol!.GetValueKind("URL Protocol");
-                        registered = kind is RegistryValueKind.String or RegistryValueKind.ExpandString;
+                        registered = protocol!.GetValueKind("URL Protocol") is RegistryValueKind.String or RegistryValueKind.ExpandString;
                     }
                     if (registered) return AutoFirmaProtocolStatus.Registered;
                 }

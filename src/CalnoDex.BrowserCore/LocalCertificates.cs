@@ -247,8 +247,7 @@ public static class LocalCertificates
             }
             if (usage is null)
                 return CertificateSigningUsage.NotSpecified;
-            var keyUsage = new X509KeyUsageExtension(usage, usage.Critical);
-            var flags = keyUsage.KeyUsages;
+            var flags = new X509KeyUsageExtension(usage, usage.Critical).KeyUsages;
             return (flags & (X509KeyUsageFlags.NonRepudiation | X509KeyUsageFlags.DigitalSignature)) != 0
                 ? CertificateSigningUsage.Available
                 : CertificateSigningUsage.Absent;

@@ -299,8 +299,7 @@ public static class SigningReadiness
 			RequireUniqueObject(root);
 			foreach (var property in root.EnumerateObject())
 			{
-				var name = property.Name;
-				if (name is not ("name" or "description" or "path" or "type" or "allowed_origins")) return SigningReadinessState.Invalid;
+				if (property.Name is not ("name" or "description" or "path" or "type" or "allowed_origins")) return SigningReadinessState.Invalid;
 			}
 			if (root.GetProperty("name").GetString() != HostName || root.GetProperty("type").GetString() != "stdio" ||
 				!TryCanonicalLocalPath(root.GetProperty("path").GetString(), out var actualPath) || !SamePath(actualPath, expectedExecutable))

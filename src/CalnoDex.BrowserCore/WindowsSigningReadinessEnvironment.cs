@@ -155,8 +155,7 @@ internal sealed partial class WindowsSigningReadinessEnvironment : ISigningReadi
             !SigningReadiness.TryCanonicalLocalPath(path, out var canonical))
             throw new InvalidDataException();
 
-        var drive = new DriveInfo(canonical[..3]);
-        if (drive.DriveType != DriveType.Fixed)
+        if (new DriveInfo(canonical[..3]).DriveType != DriveType.Fixed)
             throw new InvalidDataException();
 
         string? current = canonical;

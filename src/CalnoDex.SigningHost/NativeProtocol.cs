@@ -22,7 +22,7 @@ public static class NativeProtocol
         input.ReadExactly(header[1..]);
         uint length = BinaryPrimitives.ReadUInt32LittleEndian(header);
         if (length > MaxMessageBytes || length == 0) throw new InvalidDataException();
-        byte[] payload = new byte[(int)length];
+        byte[] payload = new byte[length];
         input.ReadExactly(payload);
         return payload;
     }
