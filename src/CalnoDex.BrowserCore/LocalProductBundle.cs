@@ -50,7 +50,7 @@ internal static class LocalProductBundle
         byte[] envelope;
         await using (var stream = File.OpenRead(path))
         {
-            if (stream.Length < 1 || stream.Length > 4_000_000)
+            if (stream.Length < 1 || stream.Length > ProductUpdateVerifier.MaxManifestBytes)
                 throw new InvalidDataException("Manifiesto de producto no válido.");
             envelope = new byte[stream.Length];
             await stream.ReadExactlyAsync(envelope, ct).ConfigureAwait(false);

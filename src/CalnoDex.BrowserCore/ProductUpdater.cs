@@ -50,13 +50,13 @@ public sealed class ProductUpdater
         using var document = LocalPaths.ParseStrict(await ReadFileAsync(path, 1024, ct).ConfigureAwait(false));
         ProductUpdateVerifier.ExactFields(document.RootElement, "selectedSequence", "highWaterSequence");
         var state = JsonSerializer.Deserialize<ProductUpdateSelection>(document.RootElement, JsonOptions)!;
-        if (state.SelectedSequence < 1 || state.HighWaterSequence < state.SelectedSequence || state.HighWaterSequence > 9_007_199_254_740_991L) throw new InvalidDataException("Selección alterada.");
+        if (state.SelectedSequence < 1 || state.HighWaterSequence < state.SelectedSequence || state.HighWaterSequence > FleetReadiness.MaxSequence) throw new InvalidDataException("Selección alterada.");
         return state;
     }
     async Task<ProductInstallation> VerifyInstalledAsync(long sequence, CancellationToken ct)
     {
         var directory = PackagePath(sequence);
-        var envelope = await ReadFileAsync(LocalPaths.Within(directory, "product-release.json"), 4_000_000, ct).ConfigureAwait(false);
+        var envelope = await ReadFileAsync(LocalPaths.Within(directory, "product-release.json"), ProductUpdateVerifier.MaxManifestBytes, ct).ConfigureAwait(false);
         var release = _verifier.Verify(envelope, _policy, DateTimeOffset.UtcNow, true);
         if (release.ReleaseSequence != sequence) throw new InvalidDataException("Release fuera de su carpeta.");
         await VerifyFilesAsync(directory, release, ct).ConfigureAwait(false);
@@ -80,9 +80,9 @@ public sealed class ProductUpdater
         var state = await ReadSelectionAsync(ct).ConfigureAwait(false);
         var current = state is null ? null : await VerifyInstalledAsync(state.SelectedSequence, ct).ConfigureAwait(false);
         using var response = await http.GetAsync(feedUri, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
-        ValidateResponse(response, feedUri, 4_000_000);
+        ValidateResponse(response, feedUri, ProductUpdateVerifier.MaxManifestBytes);
         await using var stream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-        var envelope = await ReadBoundedAsync(stream, 4_000_000, ct).ConfigureAwait(false);
+        var envelope = await ReadBoundedAsync(stream, ProductUpdateVerifier.MaxManifestBytes, ct).ConfigureAwait(false);
         var release = _verifier.Verify(envelope, _policy, DateTimeOffset.UtcNow, false);
         if (current is not null && release.ReleaseSequence == state!.SelectedSequence && release.ArchiveSha256 == current.Release.ArchiveSha256) return current;
         if (state is not null && release.ReleaseSequence <= state.HighWaterSequence) throw new InvalidDataException("Replay o retroceso de secuencia rechazado.");

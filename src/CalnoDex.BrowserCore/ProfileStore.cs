@@ -20,14 +20,14 @@ public sealed class ProfileStore
         if (new FileInfo(path).Length > 64 * 1024) throw new InvalidDataException("Catálogo de perfiles demasiado grande.");
         using var json = LocalPaths.ParseStrict(File.ReadAllBytes(path));
         var profiles = json.RootElement.Deserialize<List<LocalProfile>>(LocalPaths.JsonOptions) ?? throw new InvalidDataException("Catálogo vacío.");
-        if (profiles.Count < 1 || profiles.Count > 20 || profiles.Select(p => p.Id).Distinct().Count() != profiles.Count) throw new InvalidDataException("Catálogo no válido.");
+        if (profiles.Count < 1 || profiles.Count > ProfilePresentation.MaximumProfiles || profiles.Select(p => p.Id).Distinct().Count() != profiles.Count) throw new InvalidDataException("Catálogo no válido.");
         foreach (var profile in profiles) Validate(profile);
         return profiles.AsReadOnly();
     }
     public LocalProfile Create(string name)
     {
         var profiles = Read().ToList();
-        if (profiles.Count >= 20) throw new InvalidOperationException("Máximo de 20 perfiles locales.");
+        if (profiles.Count >= ProfilePresentation.MaximumProfiles) throw new InvalidOperationException("Máximo de 20 perfiles locales.");
         var profile = new LocalProfile(Guid.NewGuid().ToString("N"), name.Trim());
         Validate(profile);
         if (profiles.Any(p => p.Name.Equals(profile.Name, StringComparison.OrdinalIgnoreCase))) throw new InvalidOperationException("Ya existe ese nombre.");

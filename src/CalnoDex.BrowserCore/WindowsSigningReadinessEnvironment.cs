@@ -49,7 +49,7 @@ internal sealed partial class WindowsSigningReadinessEnvironment : ISigningReadi
                 return new(SigningReadinessState.Invalid);
 
             var value = key.GetValue("", null, RegistryValueOptions.DoNotExpandEnvironmentNames) as string;
-            return value is { Length: > 0 and <= 1024 } ? new(SigningReadinessState.Configured, value)
+            return value is { Length: > 0 and <= SigningReadiness.MaxPathChars } ? new(SigningReadinessState.Configured, value)
                 : new(SigningReadinessState.Invalid);
         }
         catch (OperationCanceledException)
@@ -101,7 +101,7 @@ internal sealed partial class WindowsSigningReadinessEnvironment : ISigningReadi
                 {
                     ct.ThrowIfCancellationRequested();
                     total += read;
-                    if (total > 256L * 1024 * 1024)
+                    if (total > SigningReadiness.MaxExecutableBytes)
                         return new ExecutableObservation(SigningReadinessState.Invalid);
                     incremental.AppendData(buffer, 0, read);
                 }
@@ -197,7 +197,7 @@ internal sealed partial class WindowsSigningReadinessEnvironment : ISigningReadi
                 return new(SigningReadinessState.Invalid);
 
             var value = command.GetValue("", null, RegistryValueOptions.DoNotExpandEnvironmentNames) as string;
-            return value is { Length: > 0 and <= 2048 } ? new(SigningReadinessState.Configured, true, value)
+            return value is { Length: > 0 and <= SigningReadiness.MaxCommandChars } ? new(SigningReadinessState.Configured, true, value)
                 : new(SigningReadinessState.Invalid);
         }
         catch (OperationCanceledException)

@@ -770,8 +770,8 @@ internal sealed class MainForm : Form
 
     private readonly ExtensionGovernance _extensionGovernance = new();
     private readonly List<Button> _professionalButtons = new();
-    private readonly TextBox _allowExtensions = new() { Multiline = true, Height = 72, Dock = DockStyle.Top, MaxLength = 34 * 100, AccessibleName = "IDs de extensiones permitidas" };
-    private readonly TextBox _blockExtensions = new() { Multiline = true, Height = 72, Dock = DockStyle.Top, MaxLength = 34 * 100, AccessibleName = "IDs de extensiones bloqueadas" };
+    private readonly TextBox _allowExtensions = new() { Multiline = true, Height = 72, Dock = DockStyle.Top, MaxLength = 34 * ExtensionGovernance.MaxIdsPerList, AccessibleName = "IDs de extensiones permitidas" };
+    private readonly TextBox _blockExtensions = new() { Multiline = true, Height = 72, Dock = DockStyle.Top, MaxLength = 34 * ExtensionGovernance.MaxIdsPerList, AccessibleName = "IDs de extensiones bloqueadas" };
     private readonly CheckBox _blockUnlisted = new() { Text = "Bloquear las extensiones no incluidas en la lista permitida", AutoSize = true, Dock = DockStyle.Top };
     private readonly Label _professionalStatus = Theme.Label("Controles locales preparados. No se ha comprobado ni modificado Windows.", 9F);
     private string? _professionalExport;
