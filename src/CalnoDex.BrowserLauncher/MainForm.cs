@@ -886,6 +886,8 @@ internal sealed class MainForm : Form
 
         using var operation = new CancellationTokenSource(TimeSpan.FromSeconds(60));
         _operation = operation;
+        // The 60 s limit is for the local work: it waits while the user reads a confirmation and starts again after it.
+        DialogResult Confirm(Func<DialogResult> ask) { operation.CancelAfter(Timeout.InfiniteTimeSpan); try { return ask(); } finally { operation.CancelAfter(TimeSpan.FromSeconds(60)); } }
         UpdateActions();
         _professionalStatus.Text = "Comprobando solo la operación local solicitada…";
         try
@@ -899,7 +901,7 @@ internal sealed class MainForm : Form
             }
             else if (action == "signing")
             {
-                if (MessageBox.Show(this, "¿Consultar la configuración pasiva de AutoFirma y del host incorporado?\n\nNo se conectará WSS ni se leerán certificados o claves. No se realizará firma alguna.", "CalnoDex · Comprobación local", MessageBoxButtons.OKCancel, MessageBoxIcon.Information, MessageBoxDefaultButton.Button2) != DialogResult.OK) return;
+                if (Confirm(() => MessageBox.Show(this, "¿Consultar la configuración pasiva de AutoFirma y del host incorporado?\n\nNo se conectará WSS ni se leerán certificados o claves. No se realizará firma alguna.", "CalnoDex · Comprobación local", MessageBoxButtons.OKCancel, MessageBoxIcon.Information, MessageBoxDefaultButton.Button2)) != DialogResult.OK) return;
                 var installation = await Task.Run(() => Runtime.CurrentAsync(operation.Token), operation.Token);
                 var bundle = Path.GetDirectoryName(installation.ExtensionDirectory)!;
                 var inventory = await ReadVerifiedInventoryAsync(bundle, operation.Token);
@@ -937,7 +939,7 @@ internal sealed class MainForm : Form
                 _professionalStatus.Text = $"Revisión: {plan.Code}. {plan.AllowCount} permitidas, {plan.BlockCount} bloqueadas. No aplicada.";
                 if (action == "policy-apply" && plan.CanApply)
                 {
-                    var answer = MessageBox.Show(this, $"Política exacta a declarar:\n{plan.PolicyJson}\n\nAfecta a TODO Chromium del usuario Windows, no a una empresa. Bloquear no incluidas: {plan.BlockUnlisted}. La integrada queda allowed. ¿Aplicar esta política?", "CalnoDex · Confirmar política global del usuario", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
+                    var answer = Confirm(() => MessageBox.Show(this, $"Política exacta a declarar:\n{plan.PolicyJson}\n\nAfecta a TODO Chromium del usuario Windows, no a una empresa. Bloquear no incluidas: {plan.BlockUnlisted}. La integrada queda allowed. ¿Aplicar esta política?", "CalnoDex · Confirmar política global del usuario", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2));
                     if (answer == DialogResult.OK)
                     {
                         Func<ExtensionGovernanceTarget, CancellationToken, bool> verify = (expected, ct) =>
@@ -957,7 +959,7 @@ internal sealed class MainForm : Form
             else if (action == "windows-rollback")
             {
                 if (_lastWindowsPlan is null || _lastWindowsReceipt is null) throw new InvalidOperationException("No hay cambio propio de esta sesión para deshacer.");
-                if (MessageBox.Show(this, "¿Deshacer únicamente el último cambio de capacidades propio, si el registro sigue exactamente en ese estado?", "CalnoDex · Rollback local", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.OK) return;
+                if (Confirm(() => MessageBox.Show(this, "¿Deshacer únicamente el último cambio de capacidades propio, si el registro sigue exactamente en ese estado?", "CalnoDex · Rollback local", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2)) != DialogResult.OK) return;
                 var result = await _lastWindowsPlan.RollbackAsync(_lastWindowsReceipt, true, operation.Token);
                 _lastWindowsReceipt = null;
                 _professionalStatus.Text = $"{result.Code}. No se modificó UserChoice.";
@@ -972,7 +974,7 @@ internal sealed class MainForm : Form
                     if (now?.Directory != installed.Directory || now.LauncherExecutable != installed.LauncherExecutable) throw new InvalidDataException("La instalación seleccionada cambió.");
                 }, persist: true, operation.Token);
                 var title = action == "windows-register" ? "Registrar las capacidades HTTP/HTTPS de CalnoDex en HKCU" : "Retirar únicamente el registro exacto generado por esta instalación";
-                    if (MessageBox.Show(this, title + "\n\n" + plan.Scope + ".\nLa elección de predeterminado sigue en Windows. No se tocan UserChoice, certificados ni políticas ajenas.\n\n¿Continuar?", "CalnoDex · Confirmar integración", MessageBoxButtons.OKCancel, MessageBoxIcon.Information, MessageBoxDefaultButton.Button2) != DialogResult.OK) return;
+                    if (Confirm(() => MessageBox.Show(this, title + "\n\n" + plan.Scope + ".\nLa elección de predeterminado sigue en Windows. No se tocan UserChoice, certificados ni políticas ajenas.\n\n¿Continuar?", "CalnoDex · Confirmar integración", MessageBoxButtons.OKCancel, MessageBoxIcon.Information, MessageBoxDefaultButton.Button2)) != DialogResult.OK) return;
                 var result = action == "windows-register" ? await plan.RegisterAsync(true, operation.Token) : await plan.RemoveAsync(true, operation.Token);
                 if (result.Receipt is not null) { _lastWindowsPlan = plan; _lastWindowsReceipt = result.Receipt; }
                 _professionalStatus.Text = result.Code + $" · rollback bloqueado: {result.RollbackBlocked}. Registrar no acredita predeterminado ni aceptación Windows.";
