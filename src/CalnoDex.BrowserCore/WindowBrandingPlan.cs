@@ -88,7 +88,7 @@ public sealed class WindowBrandingPlan {
         if (_backend.Read(_window.Handle, write.Slot) != previous) blocked = true; else restored++;
       } catch { blocked = true; }
     }
-    _restored = true; return new(blocked ? "restore-blocked-no-foreign-overwrite" : "restored-owned-window", restored, blocked);
+    _restored = _used != 0; return new(blocked ? "restore-blocked-no-foreign-overwrite" : "restored-owned-window", restored, blocked);
   }
   void RequireCurrentIdentity() { var current = _backend.Process(); if (!SameProcess(_process, current) || !SameWindow(_window, _backend.Window(_window.Handle))) throw new InvalidDataException("window-or-process-changed"); }
 
